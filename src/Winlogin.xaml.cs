@@ -239,14 +239,11 @@ namespace HamsterSync2
         }
 
         /// <summary>
-        /// The balloon-click handler is detached whenever the pointer moves over the icon. After
-        /// that, clicking the balloon no longer turns notifications off, and later moves detach
-        /// nothing more.
+        /// Shows the last sync time over the icon. The balloon-click handler stays attached, so
+        /// clicking the balloon still turns notifications off.
         /// </summary>
         private void TrayIcon_MouseMove(object sender, EventArgs e)
         {
-            _trayIcon.BalloonTipClicked -= TrayIcon_TipClick;
-
             _trayIcon.BalloonTipIcon = System.Windows.Forms.ToolTipIcon.Info;
             _trayIcon.BalloonTipTitle = "Last sync time";
 
@@ -375,13 +372,6 @@ namespace HamsterSync2
                     return;
                 }
 
-                // Tick is subscribed on the first login only, because every later Sync press takes
-                // the logged-in branch and returns before this point; subscribing again would run
-                // Sync once per subscription on each tick. Example: 180 minutes gives 180 * 60 *
-                // 1000 = 10,800,000 ms.
-                _syncTimer.Interval = interval * 60 * 1000; // millisecond
-                _syncTimer.Tick += new EventHandler(OnSyncEvent);
-
                 // The window goes to the tray before the login attempt; on failure it is shown
                 // again and the tray icon hidden.
                 HideMainWnd();
@@ -425,7 +415,17 @@ namespace HamsterSync2
                 // starts afterwards, so the first timed sync comes one full interval later.
                 Sync();
 
-                _syncTimer.Start();
+                // Tick is subscribed on the successful login only, because every later Sync press
+                // takes the logged-in branch; subscribing again would run Sync once per
+                // subscription on each tick. 0 minutes means no timed sync, and the timer, whose
+                // Interval must be above 0, is not started. Example: 180 minutes gives 180 * 60 *
+                // 1000 = 10,800,000 ms.
+                _syncTimer.Tick += new EventHandler(OnSyncEvent);
+                if (interval > 0)
+                {
+                    _syncTimer.Interval = interval * 60 * 1000; // millisecond
+                    _syncTimer.Start();
+                }
 
                 return;
             }
