@@ -71,7 +71,7 @@ namespace HamsterSyncStubs
         {
             IEnumerable<string> header = ReadLines().Take(_headerLines);
             Directory.CreateDirectory(Path.GetDirectoryName(_path));
-            File.WriteAllLines(_path, header.Concat(contacts.Select(c => c.FullName + "\t" + c.Email)).ToList());
+            File.WriteAllLines(_path, header.Concat(contacts.Select(c => c.FullName + "\t" + c.Email)));
         }
         #endregion
     }
