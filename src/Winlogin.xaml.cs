@@ -266,10 +266,13 @@ namespace HamsterSync2
 
         /// <summary>
         /// Settings are written to the registry on close. If the key never opened, nothing is
-        /// written.
+        /// written. However the window is closed, the timer stops and the tray icon goes.
         /// </summary>
         private void OnClose(Object sender, System.ComponentModel.CancelEventArgs args)
         {
+            _syncTimer.Stop();
+            _trayIcon.Dispose();
+
             if (hkcu == null)
             {
                 return;
