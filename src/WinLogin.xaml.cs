@@ -99,10 +99,9 @@ namespace HamsterSync2
             _trayIcon.MouseMove += new System.Windows.Forms.MouseEventHandler(TrayIcon_MouseMove);
 
             // check system platform
-            OperatingSystem os = Environment.OSVersion;
             // Only major versions 5 and 6 are handled; other versions leave both local sources as
             // the XAML sets them, and Windows 2000 (5.0) is given no special case.
-            Version vs = os.Version;
+            Version vs = Environment.OSVersion.Version;
             switch (vs.Major)
             {
                 case 5: // XP or Server2003
